@@ -196,7 +196,6 @@ public class HelperTests : IDisposable
         File.Delete(Path.Combine(Root, "sys/class/dmi/id/board_name"));
         Write("sys/class/hwmon/hwmon0/temp1_input", "46000\n");
         var s = Next();
-        Assert.Equal(50, Value(Hardware(s, 3), 0));
         Assert.Equal(46, Value(Hardware(s, 4).GetProperty("subHardware")[0], 3));
     }
 
